@@ -1724,7 +1724,8 @@ namespace OblaNia
                                         var button = kvp.Value;
                                         // 删除配置，确保设备配置完全覆盖本地配置
                                         ButtonKeyConfig.DeleteConfig(button.KeyIndex);
-                                        // DisplayName 将在后续通过 LoadSavedConfigs() 重新加载配置时统一更新
+                                        // 设备未报告的按键恢复为按键名称，设备报告的按键在后续 LoadSavedConfigs() 中更新
+                                        button.DisplayName = button.Name;
                                     }
                                 }
                                 
@@ -1751,14 +1752,15 @@ namespace OblaNia
                                     {
                                         // 尝试从HidKeyCodes获取键名
                                         var allKeyNames = HidKeyCodes.GetAllKeyNames();
-                                        // The list index is checked first, so a keycode beyond the
-                                        // list keeps the "Key{n}" default name.
-                                        if (allKeyNames != null && allKeyNames.Count > config.TargetKeycode)
+                                        // The name is looked up by its keycode, so a keycode no
+                                        // name has keeps the "Key{n}" default name.
+                                        string keyName = allKeyNames?.FirstOrDefault(n => !HidKeyCodes.IsMouseKey(n) && HidKeyCodes.GetKeyCode(n) == config.TargetKeycode);
+                                        if (keyName != null)
                                         {
-                                            configData.DisplayName = allKeyNames[config.TargetKeycode];
+                                            configData.DisplayName = keyName;
                                         }
                                     }
-                                    else if (config.ConfigType == 5) // 鼠标键
+                                    else if (config.ConfigType == 7) // 鼠标键（ApplyKeyConfig写入的CMD_SET_KB_MOUSE_KEY）
                                     {
                                         if (config.MouseButton == 0)
                                             configData.DisplayName = "鼠标左键";
