@@ -22,6 +22,7 @@ namespace OblaNia
                 list.Add(new KeyValuePair<string, byte>(((char)('A' + i)).ToString(), (byte)(0x04 + i)));
             for (int i = 0; i < 10; i++)
                 list.Add(new KeyValuePair<string, byte>(((i + 1) % 10).ToString(), (byte)(0x1E + i)));
+            // 0x28~0x39，其中0x32（非美式键盘的#）不提供
             string[] names = { "Enter", "Esc", "Backspace", "Tab", "Space", "-", "=", "[", "]", "\\", null, ";", "'", "`", ",", ".", "/", "CapsLock" };
             for (int i = 0; i < names.Length; i++)
                 if (names[i] != null)

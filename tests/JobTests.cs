@@ -14,7 +14,7 @@ namespace OblaNia.Tests
     public class JobTests
     {
         [Fact]
-        public void StartShowsThePadPictureButtonsAndToolbar()
+        public void StartShowsThePadPictureButtonsAndToolbarAndConnects()
         {
             FormDriver.Reset(padPlugged: true);
             using (var driver = new FormDriver())
@@ -45,7 +45,7 @@ namespace OblaNia.Tests
         }
 
         [Fact]
-        public void MappingAndUnmappingWriteTheLocalFileAndThePad()
+        public void MappingWritesTheLocalFileAndThePad()
         {
             FormDriver.Reset(padPlugged: true);
             using (var driver = new FormDriver())
@@ -59,11 +59,20 @@ namespace OblaNia.Tests
 
                 driver.Map("KEY4", "鼠标右键");
                 Assert.Equal(new byte[] { 7, 1 }, new[] { FormDriver.PadSlots()[4].ConfigType, FormDriver.PadSlots()[4].MouseButton });
+            }
+        }
 
+        [Fact]
+        public void UnmappingDeletesTheLocalMappingAndClearsThePadSlot()
+        {
+            FormDriver.Reset(padPlugged: true);
+            using (var driver = new FormDriver())
+            {
+                driver.Map("KEY7", "C");
                 driver.Map("KEY7", "(未配置)");
                 Assert.Equal("KEY7", driver.Button("KEY7").DisplayName);
                 Assert.False(ButtonPositionConfig.LoadButtonKeyConfigs().ContainsKey(7));
-                Assert.Equal(new byte[] { 4 }, FormDriver.PadSlots().Keys);
+                Assert.Empty(FormDriver.PadSlots());
             }
         }
 
