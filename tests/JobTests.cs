@@ -214,7 +214,6 @@ namespace OblaNia.Tests
                 driver.Map("KEY12", "Tab");
 
             // The saved pixels, not the image, decide where KEY12 is after a restart.
-            string moved = string.Join(";", Enumerable.Range(0, 5).Select(x => $"{700 + x},600"));
             var pixels = ButtonPositionConfig.LoadNonTransparentPixels();
             Assert.Equal(16, pixels.Count);
             pixels["KEY12"] = new System.Collections.Generic.HashSet<Point>(Enumerable.Range(0, 5).Select(x => new Point(700 + x, 600)));
