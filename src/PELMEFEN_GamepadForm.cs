@@ -1498,7 +1498,7 @@ namespace OblaNia
                                     success = deviceManager.ClearAllConfigs(out errorMsg);
                                     if (!success)
                                     {
-                                        this.Invoke(new Action(() =>
+                                        this.BeginInvoke(new Action(() =>
                                         {
                                             MessageBox.Show($"清除设备配置失败：{errorMsg}", 
                                                 "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1677,7 +1677,7 @@ namespace OblaNia
                                     {
                                         if (!string.IsNullOrEmpty(errorMsg))
                                         {
-                                            this.Invoke(new Action(() =>
+                                            this.BeginInvoke(new Action(() =>
                                             {
                                                 MessageBox.Show($"读取设备配置失败：{errorMsg}", 
                                                     "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1685,7 +1685,7 @@ namespace OblaNia
                                         }
                                         else
                                         {
-                                            this.Invoke(new Action(() =>
+                                            this.BeginInvoke(new Action(() =>
                                             {
                                                 MessageBox.Show("设备上没有配置任何按键，或读取失败。", 
                                                     "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1698,7 +1698,7 @@ namespace OblaNia
                                 }
                                 else
                                 {
-                                    this.Invoke(new Action(() =>
+                                    this.BeginInvoke(new Action(() =>
                                     {
                                         MessageBox.Show("设备已断开连接，无法读取配置。", 
                                             "设备未连接", MessageBoxButtons.OK, MessageBoxIcon.Warning);

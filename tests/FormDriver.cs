@@ -155,6 +155,19 @@ namespace OblaNia.Tests
         }
 
         /// <summary>
+        /// Empties the pad and puts these records on it, through a second connection.
+        /// </summary>
+        public static void PutOnPad(params KeyConfigItem[] records)
+        {
+            var manager = new KeyConfigDeviceManager();
+            Xunit.Assert.True(manager.ConnectDevice(0x353F, 0x812B));
+            manager.ClearAllConfigs(out _);
+            foreach (var record in records)
+                Xunit.Assert.True(manager.WriteKeyConfig(record, out _));
+            manager.DisconnectDevice();
+        }
+
+        /// <summary>
         /// What the pad holds, read through a second connection.
         /// </summary>
         public static Dictionary<byte, KeyConfigItem> PadSlots()

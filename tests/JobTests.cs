@@ -172,12 +172,8 @@ namespace OblaNia.Tests
             using (var driver = new FormDriver())
             {
                 driver.Map("KEY0", "Z");
-                var manager = new KeyConfigDeviceManager();
-                manager.ConnectDevice(0x353F, 0x812B);
-                manager.ClearAllConfigs(out _);
-                manager.WriteKeyConfig(new KeyConfigItem { Valid = 0xAA, KeyIndex = 10, ConfigType = 1, TargetKeycode = 0x2C, MacroGroup = 255 }, out _);
-                manager.WriteKeyConfig(new KeyConfigItem { Valid = 0xAA, KeyIndex = 11, ConfigType = 7, TargetKeycode = 3, MouseButton = 2, MacroGroup = 255 }, out _);
-                manager.DisconnectDevice();
+                FormDriver.PutOnPad(new KeyConfigItem { Valid = 0xAA, KeyIndex = 10, ConfigType = 1, TargetKeycode = 0x2C, MacroGroup = 255 },
+                    new KeyConfigItem { Valid = 0xAA, KeyIndex = 11, ConfigType = 7, TargetKeycode = 3, MouseButton = 2, MacroGroup = 255 });
 
                 var messages = driver.Run(() => driver.Call("BtnReadDeviceConfigs_Click", null, EventArgs.Empty), 2);
                 Assert.StartsWith("成功从设备读取 2 个按键配置", messages[1]);

@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 namespace OblaNia.Tests
@@ -86,6 +88,23 @@ namespace OblaNia.Tests
             ButtonKeyConfig.SaveConfig(new ButtonKeyConfigData { KeyIndex = 2, DisplayName = "C", KeyCode = 6, ConfigType = 1 });
             Assert.Equal("C", ButtonKeyConfig.GetConfig(2).DisplayName);
             FormDriver.Reset(padPlugged: true);
+        }
+
+        [Fact]
+        public void ReadingAnEmptyPadSaysSoAndTheFormGoesOn()
+        {
+            FormDriver.Reset(padPlugged: true);
+            using (var driver = new FormDriver())
+            {
+                var messages = driver.Run(() => driver.Call("BtnReadDeviceConfigs_Click", null, EventArgs.Empty), 2);
+                Assert.StartsWith("设备上没有配置任何按键", messages[1]);
+                Assert.True(driver.WaitFor(() => driver.Get<Button>("btnClearAllConfigs").Enabled));
+
+                FormDriver.PutOnPad(new KeyConfigItem { Valid = 0xAA, KeyIndex = 10, ConfigType = 1, TargetKeycode = 0x2C, MacroGroup = 255 });
+                messages = driver.Run(() => driver.Call("BtnReadDeviceConfigs_Click", null, EventArgs.Empty), 2);
+                Assert.StartsWith("成功从设备读取 1 个按键配置", messages[1]);
+                Assert.Equal("Space", driver.Button("KEY10").DisplayName);
+            }
         }
 
         [Fact]
