@@ -79,8 +79,9 @@ namespace OblaNia
             if (File.Exists(baseImagePath))
             {
                 // Copying into a new Bitmap gives a bitmap detached from the one Image.FromFile
-                // returns; that returned image is never disposed here.
-                baseImage = new Bitmap(Image.FromFile(baseImagePath));
+                // returns; that returned image is disposed at once, which releases the file.
+                using (var fileImage = Image.FromFile(baseImagePath))
+                    baseImage = new Bitmap(fileImage);
                 Debug.WriteLine($"加载背景图: {baseImagePath}, 尺寸: {baseImage.Width}x{baseImage.Height}");
             }
             else
@@ -115,7 +116,9 @@ namespace OblaNia
             {
                 // Any failure for one file, including a missing base image reference or a bad PNG,
                 // is caught below and only skips that button; the rest still load.
-                var image = new Bitmap(Image.FromFile(filePath));
+                Bitmap image;
+                using (var fileImage = Image.FromFile(filePath))
+                    image = new Bitmap(fileImage);
                 
                 // 优先使用保存的非透明像素集合
                 // 如果不存在，才分析
@@ -483,8 +486,9 @@ namespace OblaNia
                 if (button.Image == null || button.NonTransparentPixels == null)
                     continue;
 
-                // 计算相对于按键图片的坐标
-                var localPoint = new Point(
+                // 计算相对于按键图片的坐标（全尺寸图片的像素本身就是背景图坐标，其Offset是边界框位置，不能再减）
+                bool isFullSizeImage = button.Image.Width == baseImage.Width && button.Image.Height == baseImage.Height;
+                var localPoint = isFullSizeImage ? imagePoint : new Point(
                     imagePoint.X - button.Offset.X,
                     imagePoint.Y - button.Offset.Y
                 );

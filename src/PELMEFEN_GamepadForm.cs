@@ -382,7 +382,7 @@ namespace OblaNia
                         if (pDevBroadcastHdr != IntPtr.Zero)
                         {
                             // 获取DEV_BROADCAST_DEVICEINTERFACE结构
-                            int size = IntPtr.Size == 8 ? 32 : 24; // 64位32字节，32位24字节
+                            int size = 28; // dbcc_name前的字段（3个DWORD和一个GUID）在32位和64位上都是28字节
                             IntPtr pBroadcastInterface = new IntPtr(pDevBroadcastHdr.ToInt64() + size);
                             string devicePath = Marshal.PtrToStringUni(pBroadcastInterface);
                             
@@ -411,7 +411,7 @@ namespace OblaNia
                         IntPtr pDevBroadcastHdr = m.LParam;
                         if (pDevBroadcastHdr != IntPtr.Zero)
                         {
-                            int size = IntPtr.Size == 8 ? 32 : 24;
+                            int size = 28;
                             IntPtr pBroadcastInterface = new IntPtr(pDevBroadcastHdr.ToInt64() + size);
                             string devicePath = Marshal.PtrToStringUni(pBroadcastInterface);
                             
@@ -1116,19 +1116,19 @@ namespace OblaNia
                         // The label starts 5 px right of the button. If it would pass the right
                         // edge at 768, it moves to the left of the button and above it; if that
                         // puts it above the top, it drops to 5 px below the button's top. For a 60
-                        // px label with the button's right edge at 740: 745 + 60 = 805 > 768, so X
-                        // becomes 740 - 60 - 5 = 675.
+                        // px label with the button's left edge at 700 and right edge at 740: 745 +
+                        // 60 = 805 > 768, so X becomes 700 - 60 - 5 = 635.
                         if (textX + textSize.Width > BASE_IMAGE_WIDTH)
                         {
-                            // 文字会超出右边界，调整到按键左侧
-                            textX = textPosition.X - textSize.Width - 5;
+                            // 文字会超出右边界，调整到按键左侧（Offset.X是按键左边缘）
+                            textX = currentButton.Offset.X - textSize.Width - 5;
                             textY = textPosition.Y - textSize.Height - 5; // 稍微向上偏移
                             
                             // 如果还是超出，调整到按键上方
                             if (textY < 0)
                             {
                                 textY = textPosition.Y + 5;
-                                textX = textPosition.X - textSize.Width - 5;
+                                textX = currentButton.Offset.X - textSize.Width - 5;
                             }
                         }
                         
@@ -1446,6 +1446,26 @@ namespace OblaNia
                 base.OnFormClosing(e);
             }
         }
+
+        /// <summary>
+        /// 后台线程在UI线程上执行界面操作；线程结束前窗体可能已经关闭，此时不再更新界面
+        /// </summary>
+        private void InvokeIfOpen(Action action)
+        {
+            try
+            {
+                this.Invoke(new Action(() =>
+                {
+                    // 排队等待期间窗体可能已关闭，关闭后不再执行（否则弹出的消息框会留在已关闭的程序里）
+                    if (!this.IsDisposed && this.IsHandleCreated)
+                        action();
+                }));
+            }
+            catch (Exception) when (this.IsDisposed || !this.IsHandleCreated)
+            {
+                // 窗体已关闭或句柄已销毁，没有界面可更新
+            }
+        }
         
         /// <summary>
         /// 清除所有配置按钮点击事件
@@ -1547,14 +1567,14 @@ namespace OblaNia
                             }
                             
                             // 在UI线程更新显示
-                            this.Invoke(new Action(() =>
+                            InvokeIfOpen(new Action(() =>
                             {
                                 LoadSavedConfigs();
                                 pictureBox.Invalidate();
                             }));
                             
                             // 显示完成消息
-                            this.Invoke(new Action(() =>
+                            InvokeIfOpen(new Action(() =>
                             {
                                 // There are three outcomes: device and local both cleared; local
                                 // only, because the device was not connected; or local cleared
@@ -1578,7 +1598,7 @@ namespace OblaNia
                         }
                         catch (Exception ex)
                         {
-                            this.Invoke(new Action(() =>
+                            InvokeIfOpen(new Action(() =>
                             {
                                 MessageBox.Show($"清除本地配置时发生错误：{ex.Message}", 
                                     "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1587,7 +1607,7 @@ namespace OblaNia
                     }
                     catch (Exception ex)
                     {
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             MessageBox.Show($"清除配置时发生错误：{ex.Message}", 
                                 "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1596,7 +1616,7 @@ namespace OblaNia
                     finally
                     {
                         // 在UI线程恢复按钮状态
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             // This runs after every outcome above, including the error paths, so
                             // the buttons are re-enabled each time.
@@ -1781,14 +1801,14 @@ namespace OblaNia
                                 }
                                 
                                 // 在UI线程更新显示
-                                this.Invoke(new Action(() =>
+                                InvokeIfOpen(new Action(() =>
                                 {
                                     LoadSavedConfigs();
                                     pictureBox.Invalidate();
                                 }));
                                 
                                 // 显示结果
-                                this.Invoke(new Action(() =>
+                                InvokeIfOpen(new Action(() =>
                                 {
                                     MessageBox.Show($"成功从设备读取 {deviceConfigs.Count} 个按键配置！\n\n配置已更新到本地XML文件。", 
                                         "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -1797,7 +1817,7 @@ namespace OblaNia
                         }
                         catch (Exception ex)
                         {
-                            this.Invoke(new Action(() =>
+                            InvokeIfOpen(new Action(() =>
                             {
                                 MessageBox.Show($"更新本地配置时发生错误：{ex.Message}", 
                                     "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1806,7 +1826,7 @@ namespace OblaNia
                     }
                     catch (Exception ex)
                     {
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             MessageBox.Show($"读取配置时发生错误：{ex.Message}", 
                                 "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -1815,7 +1835,7 @@ namespace OblaNia
                     finally
                     {
                         // 在UI线程恢复按钮状态
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             btnClearAllConfigs.Enabled = true;
                             btnReadDeviceConfigs.Enabled = true;
@@ -2172,7 +2192,7 @@ namespace OblaNia
                         LoadConfigFromFileAndOverwrite(configName);
                         
                         // 重新加载配置
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             // If WriteAllConfigsToDevice then throws because the device is not
                             // connected, button_positions.xml has already been replaced, and the
@@ -2183,7 +2203,7 @@ namespace OblaNia
                         // 3. 写入设备
                         WriteAllConfigsToDevice();
                         
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             MessageBox.Show($"配置 \"{configName}\" 已成功加载并写入设备！\n\n配置文件已覆盖默认配置。", 
                                 "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -2192,7 +2212,7 @@ namespace OblaNia
                     }
                     catch (Exception ex)
                     {
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             MessageBox.Show($"加载配置时发生错误：{ex.Message}", 
                                 "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -2201,7 +2221,7 @@ namespace OblaNia
                     finally
                     {
                         // 恢复按钮状态
-                        this.Invoke(new Action(() =>
+                        InvokeIfOpen(new Action(() =>
                         {
                             btnLoadConfig.Enabled = true;
                             btnSaveConfig.Enabled = true;

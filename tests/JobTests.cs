@@ -39,6 +39,7 @@ namespace OblaNia.Tests
                 Point inside = key7.NonTransparentPixels.First();
                 driver.Call("PictureBox_MouseMove", null, new MouseEventArgs(MouseButtons.None, 0, inside.X, inside.Y, 0));
                 Assert.Same(key7, driver.Get<ButtonImageManager.ButtonInfo>("hoveredButton"));
+                Assert.Same(key7, driver.Get<ButtonImageManager>("buttonImageManager").FindButtonAtPoint(inside));
                 driver.Call("PictureBox_MouseLeave", null, EventArgs.Empty);
                 Assert.Null(driver.Get<ButtonImageManager.ButtonInfo>("hoveredButton"));
             }
@@ -90,6 +91,14 @@ namespace OblaNia.Tests
                 Assert.Empty(FormDriver.PadSlots());
                 Assert.Empty(ButtonPositionConfig.LoadButtonKeyConfigs());
                 Assert.Equal("KEY1", driver.Button("KEY1").DisplayName);
+
+                // The pad stops answering: the clear says so, and the local mappings are still cleared.
+                driver.Map("KEY1", "A");
+                Environment.SetEnvironmentVariable("PAD_STANDIN_UNPLUGGED", "1");
+                messages = driver.Run(() => driver.Click("btnClearAllConfigs"), 3);
+                Assert.StartsWith("清除设备配置失败", messages[1]);
+                Assert.StartsWith("本地配置已清除，但设备配置清除失败", messages[2]);
+                Assert.Empty(ButtonPositionConfig.LoadButtonKeyConfigs());
             }
         }
 
@@ -162,6 +171,12 @@ namespace OblaNia.Tests
                 var pad = FormDriver.PadSlots();
                 Assert.Equal(new byte[] { 8 }, pad.Keys);
                 Assert.Equal(HidKeyCodes.GetKeyCode("Q"), pad[8].TargetKeycode);
+
+                // Closing the window while a load still writes to the pad ends the load with no box left over.
+                driver.Run(() => driver.Click("btnLoadConfig"), 1);
+                driver.Form.Close();
+                driver.Pump(1000);
+                Assert.StartsWith("确定要加载配置", driver.Messages.Last());
             }
         }
 
@@ -190,10 +205,10 @@ namespace OblaNia.Tests
             {
                 foreach (var (change, connected) in new[] { (0x8004, false), (0x8000, true) })
                 {
-                    // DEV_BROADCAST_DEVICEINTERFACE: 28 header bytes, padded to 32 on 64 bits, then the UTF-16 name.
+                    // DEV_BROADCAST_DEVICEINTERFACE: 28 header bytes on 32 and 64 bits, then the UTF-16 name.
                     string name = @"\\?\HID#VID_353F&PID_812B#7&1&0000#{4d1e55b2-f16f-11cf-88cb-001111000030}";
-                    IntPtr broadcast = Marshal.AllocHGlobal(32 + 2 * (name.Length + 1));
-                    Marshal.Copy((name + "\0").ToCharArray(), 0, broadcast + 32, name.Length + 1);
+                    IntPtr broadcast = Marshal.AllocHGlobal(28 + 2 * (name.Length + 1));
+                    Marshal.Copy((name + "\0").ToCharArray(), 0, broadcast + 28, name.Length + 1);
                     var message = Message.Create(driver.Form.Handle, 0x0219, new IntPtr(change), broadcast);
                     driver.Call("WndProc", message);
                     Assert.True(driver.WaitFor(() => driver.Get<bool>("isDeviceConnected") == connected));
