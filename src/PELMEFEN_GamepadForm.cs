@@ -2527,7 +2527,7 @@ namespace OblaNia
                         if (config.ConfigType > 0) // 只写入有效配置
                         {
                             // 创建KeyConfigItem
-                            KeyConfigItem kvpConfig = new KeyConfigItem
+                            KeyConfigItem configItem = new KeyConfigItem
                             {
                                 Valid = 0xAA,  // 有效值
                                 KeyIndex = (byte)config.KeyIndex,  // 键码序号
@@ -2540,7 +2540,7 @@ namespace OblaNia
                             
                             // 写入设备
                             string error;
-                            bool success = deviceManager.WriteKeyConfig(kvpConfig, out error);
+                            bool success = deviceManager.WriteKeyConfig(configItem, out error);
                             if (success)
                             {
                                 successCount++;
