@@ -7,7 +7,7 @@ namespace OblaNia
     /// <summary>
     /// 按键配置数据结构
     /// </summary>
-    [System.Serializable]
+    [Serializable]
     public class ButtonKeyConfigData
     {
         public int KeyIndex { get; set; }          // 按键索引

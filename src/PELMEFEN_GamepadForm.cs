@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -1181,17 +1180,17 @@ namespace OblaNia
                             // 如果设备写入失败，记录错误但不中断流程（本地配置已删除）
                             if (!string.IsNullOrEmpty(writeError))
                             {
-                                System.Diagnostics.Debug.WriteLine($"清除设备配置失败: {writeError}");
+                                Debug.WriteLine($"清除设备配置失败: {writeError}");
                             }
                         }
                         catch (SEHException ex)
                         {
-                            System.Diagnostics.Debug.WriteLine($"清除设备配置时发生系统异常（SEHException）: {ex.Message}");
+                            Debug.WriteLine($"清除设备配置时发生系统异常（SEHException）: {ex.Message}");
                             // 不抛出异常，设备写入失败不影响本地配置删除
                         }
                         catch (Exception ex)
                         {
-                            System.Diagnostics.Debug.WriteLine($"清除设备配置时发生错误: {ex.Message}");
+                            Debug.WriteLine($"清除设备配置时发生错误: {ex.Message}");
                         }
                     }
                     
@@ -1527,7 +1526,7 @@ namespace OblaNia
                                 }
                                 else
                                 {
-                                    System.Diagnostics.Debug.WriteLine("设备未连接，只清除本地配置");
+                                    Debug.WriteLine("设备未连接，只清除本地配置");
                                 }
                             }
                         }
@@ -2178,12 +2177,12 @@ namespace OblaNia
                                 bool clearSuccess = deviceManager.ClearAllConfigs(out clearError);
                                 if (!clearSuccess)
                                 {
-                                    System.Diagnostics.Debug.WriteLine($"清除设备配置失败：{clearError}");
+                                    Debug.WriteLine($"清除设备配置失败：{clearError}");
                                     // 不中断流程，继续加载配置文件
                                 }
                                 else
                                 {
-                                    System.Diagnostics.Debug.WriteLine("设备配置已清除");
+                                    Debug.WriteLine("设备配置已清除");
                                 }
                             }
                         }
@@ -2548,7 +2547,7 @@ namespace OblaNia
                             else
                             {
                                 failCount++;
-                                System.Diagnostics.Debug.WriteLine($"写入按键 {config.KeyIndex} 配置失败：{error}");
+                                Debug.WriteLine($"写入按键 {config.KeyIndex} 配置失败：{error}");
                             }
                         }
                         else
@@ -2563,7 +2562,7 @@ namespace OblaNia
                             else
                             {
                                 failCount++;
-                                System.Diagnostics.Debug.WriteLine($"清除按键 {keyIndex} 配置失败：{error}");
+                                Debug.WriteLine($"清除按键 {keyIndex} 配置失败：{error}");
                             }
                         }
                     }
@@ -2579,7 +2578,7 @@ namespace OblaNia
                         else
                         {
                             failCount++;
-                            System.Diagnostics.Debug.WriteLine($"清除按键 {keyIndex} 配置失败：{error}");
+                            Debug.WriteLine($"清除按键 {keyIndex} 配置失败：{error}");
                         }
                     }
                     
@@ -2589,11 +2588,11 @@ namespace OblaNia
                 
                 // Each key is followed by a 50 ms pause, so 20 buttons take at least one second in
                 // total. Failures are counted and logged, and the loop never stops on one.
-                System.Diagnostics.Debug.WriteLine($"配置写入完成：成功写入 {successCount} 个，清除 {clearedCount} 个，失败 {failCount} 个");
+                Debug.WriteLine($"配置写入完成：成功写入 {successCount} 个，清除 {clearedCount} 个，失败 {failCount} 个");
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debug.WriteLine($"写入设备配置失败：{ex.Message}");
+                Debug.WriteLine($"写入设备配置失败：{ex.Message}");
                 throw;
             }
         }
