@@ -352,8 +352,7 @@ namespace OblaNia
                     // clickable area.
                     if (pixel.A > 0) // 非完全透明
                     {
-                        var point = new Point(x, y);
-                        pixels.Add(point);
+                        pixels.Add(new Point(x, y));
                         minX = Math.Min(minX, x);
                         minY = Math.Min(minY, y);
                         maxX = Math.Max(maxX, x);
@@ -439,13 +438,12 @@ namespace OblaNia
             int samples = 0;
             
             int maxSamples = 100;
-            int sampleCount = 0;
             
             // Every second pixel in each direction is sampled, and at most 100 visible button
             // pixels are counted, which bounds the cost per candidate.
-            for (int y = 0; y < featureRect.Height && (offset.Y + y) < baseImg.Height && sampleCount < maxSamples; y += 2)
+            for (int y = 0; y < featureRect.Height && (offset.Y + y) < baseImg.Height && samples < maxSamples; y += 2)
             {
-                for (int x = 0; x < featureRect.Width && (offset.X + x) < baseImg.Width && sampleCount < maxSamples; x += 2)
+                for (int x = 0; x < featureRect.Width && (offset.X + x) < baseImg.Width && samples < maxSamples; x += 2)
                 {
                     int buttonX = featureRect.X + x;
                     int buttonY = featureRect.Y + y;
@@ -457,7 +455,6 @@ namespace OblaNia
                     if (buttonPixel.A > 0)
                     {
                         samples++;
-                        sampleCount++;
                         var basePixel = baseImg.GetPixel(offset.X + x, offset.Y + y);
                         // A match only means the background is not transparent there; colours are
                         // not compared.

@@ -768,12 +768,11 @@ namespace OblaNia
                 return;
             
             // 确保坐标在有效范围内
-            Point adjustedPoint = e.Location;
             // The picture box is the same size as the base image, so clamping only matters at the
             // edges: an X of 800 becomes 767 and a negative Y becomes 0.
-            adjustedPoint = new Point(
-                Math.Max(0, Math.Min(adjustedPoint.X, BASE_IMAGE_WIDTH - 1)),
-                Math.Max(0, Math.Min(adjustedPoint.Y, BASE_IMAGE_HEIGHT - 1))
+            Point adjustedPoint = new Point(
+                Math.Max(0, Math.Min(e.X, BASE_IMAGE_WIDTH - 1)),
+                Math.Max(0, Math.Min(e.Y, BASE_IMAGE_HEIGHT - 1))
             );
             
             // 查找鼠标下的按键（使用像素级碰撞检测）
@@ -829,10 +828,9 @@ namespace OblaNia
                 return;
             
             // 确保坐标在有效范围内
-            Point adjustedPoint = e.Location;
-            adjustedPoint = new Point(
-                Math.Max(0, Math.Min(adjustedPoint.X, BASE_IMAGE_WIDTH - 1)),
-                Math.Max(0, Math.Min(adjustedPoint.Y, BASE_IMAGE_HEIGHT - 1))
+            Point adjustedPoint = new Point(
+                Math.Max(0, Math.Min(e.X, BASE_IMAGE_WIDTH - 1)),
+                Math.Max(0, Math.Min(e.Y, BASE_IMAGE_HEIGHT - 1))
             );
             
             // 查找点击的按键（使用像素级碰撞检测）
@@ -1566,14 +1564,14 @@ namespace OblaNia
                             }
                             
                             // 在UI线程更新显示
-                            InvokeIfOpen(new Action(() =>
+                            InvokeIfOpen(() =>
                             {
                                 LoadSavedConfigs();
                                 pictureBox.Invalidate();
-                            }));
+                            });
                             
                             // 显示完成消息
-                            InvokeIfOpen(new Action(() =>
+                            InvokeIfOpen(() =>
                             {
                                 // There are three outcomes: device and local both cleared; local
                                 // only, because the device was not connected; or local cleared
@@ -1593,35 +1591,35 @@ namespace OblaNia
                                     MessageBox.Show($"本地配置已清除，但设备配置清除失败：{errorMsg}", 
                                         "部分成功", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                                 }
-                            }));
+                            });
                         }
                         catch (Exception ex)
                         {
-                            InvokeIfOpen(new Action(() =>
+                            InvokeIfOpen(() =>
                             {
                                 MessageBox.Show($"清除本地配置时发生错误：{ex.Message}", 
                                     "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            }));
+                            });
                         }
                     }
                     catch (Exception ex)
                     {
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             MessageBox.Show($"清除配置时发生错误：{ex.Message}", 
                                 "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        }));
+                        });
                     }
                     finally
                     {
                         // 在UI线程恢复按钮状态
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             // This runs after every outcome above, including the error paths, so
                             // the buttons are re-enabled each time.
                             btnClearAllConfigs.Enabled = true;
                             btnReadDeviceConfigs.Enabled = true;
-                        }));
+                        });
                     }
                 });
                 clearThread.IsBackground = true;
@@ -1800,45 +1798,45 @@ namespace OblaNia
                                 }
                                 
                                 // 在UI线程更新显示
-                                InvokeIfOpen(new Action(() =>
+                                InvokeIfOpen(() =>
                                 {
                                     LoadSavedConfigs();
                                     pictureBox.Invalidate();
-                                }));
+                                });
                                 
                                 // 显示结果
-                                InvokeIfOpen(new Action(() =>
+                                InvokeIfOpen(() =>
                                 {
                                     MessageBox.Show($"成功从设备读取 {deviceConfigs.Count} 个按键配置！\n\n配置已更新到本地XML文件。", 
                                         "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                                }));
+                                });
                             }
                         }
                         catch (Exception ex)
                         {
-                            InvokeIfOpen(new Action(() =>
+                            InvokeIfOpen(() =>
                             {
                                 MessageBox.Show($"更新本地配置时发生错误：{ex.Message}", 
                                     "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            }));
+                            });
                         }
                     }
                     catch (Exception ex)
                     {
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             MessageBox.Show($"读取配置时发生错误：{ex.Message}", 
                                 "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        }));
+                        });
                     }
                     finally
                     {
                         // 在UI线程恢复按钮状态
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             btnClearAllConfigs.Enabled = true;
                             btnReadDeviceConfigs.Enabled = true;
-                        }));
+                        });
                     }
                 });
                 readThread.IsBackground = true;
@@ -2191,40 +2189,40 @@ namespace OblaNia
                         LoadConfigFromFileAndOverwrite(configName);
                         
                         // 重新加载配置
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             // If WriteAllConfigsToDevice then throws because the device is not
                             // connected, button_positions.xml has already been replaced, and the
                             // error message is shown instead of the success one.
                             LoadSavedConfigs();
-                        }));
+                        });
                         
                         // 3. 写入设备
                         WriteAllConfigsToDevice();
                         
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             MessageBox.Show($"配置 \"{configName}\" 已成功加载并写入设备！\n\n配置文件已覆盖默认配置。", 
                                 "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             pictureBox.Invalidate();
-                        }));
+                        });
                     }
                     catch (Exception ex)
                     {
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             MessageBox.Show($"加载配置时发生错误：{ex.Message}", 
                                 "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                        }));
+                        });
                     }
                     finally
                     {
                         // 恢复按钮状态
-                        InvokeIfOpen(new Action(() =>
+                        InvokeIfOpen(() =>
                         {
                             btnLoadConfig.Enabled = true;
                             btnSaveConfig.Enabled = true;
-                        }));
+                        });
                     }
                 });
                 loadThread.IsBackground = true;
